@@ -106,11 +106,11 @@ public class Main : MonoBehaviour
 
         if (receiveThread != null)
         {
-            receiveThread.Abort();
+            receiveThread.Join();
         }
         if (t != null)
         {
-            t.Abort();
+            t.Join();
         }
 	}
 	
@@ -305,7 +305,7 @@ public class Main : MonoBehaviour
         try
         {
                 XmlSerializer xmlser = new XmlSerializer(typeof(TunerConfig));
-                StreamReader fs = new StreamReader(GridFlags.appDirectory + "//3DTunerConfig.xml");
+                using StreamReader fs = new StreamReader(GridFlags.appDirectory + "//3DTunerConfig.xml");
                 XmlReaderSettings settings = new XmlReaderSettings();
                 // With no resolver, external entities and DTDs in the config file are never
                 // fetched.
@@ -393,6 +393,7 @@ public class Main : MonoBehaviour
         {
             if ((DateTime.Now.Ticks - VelrotroConfigDataHandler.serialHandler.serialCloseTime) > (10L * 1000L * 1000L) && VelrotroConfigDataHandler.serialHandler.serialCloseTime != 0L)
             {
+                VelrotroConfigDataHandler.serialHandler = new VelroTroECUInterface_001(VelrotroConfigDataHandler.serialHandler.serialPortNamePublic, 19200);
             }
 
         }
