@@ -49,8 +49,8 @@ public static class GridManager
 
     public static void Update()
     {
-        // Stores whether this frame's click went to a menu; CanManipGrid returns this value
-        // directly.
+        // Stores whether this frame's click went to a menu; the grid may be manipulated when it did
+        // not.
         mbMenuClick = MenuManager.SweepMenus();
 
         foreach (GridData data in mGridList)
@@ -62,7 +62,7 @@ public static class GridManager
 
     public static bool CanManipGrid()
     {
-        return mbMenuClick;
+        return !mbMenuClick;
     }
     //------------------------------------------------------------------------------------------
 
