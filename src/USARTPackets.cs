@@ -14,6 +14,19 @@ public struct USARTPacketHeader_001
 }
 
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct USARTCRCHeader_001
+{
+    public UInt16 crc;
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct USARTCommandHeader_001
+{
+    public USARTPacketHeader_001 packetHeader;
+    public byte command;
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
 public struct USARTLiveDataPacket_001
 {
     public USARTCommandHeader_001 commandHeader;
