@@ -178,28 +178,17 @@ public class VelroTroECUInterface_001
     // A bad size or CRC drops one byte, so the parse finds the next packet start.
     private void ParsePackets()
     {
-        while (mBufferCount >= USARTPacketUtil_001.HeaderSize && SerialPortIsOpen)
+        byte[] packet;
+        while (SerialPortIsOpen && (packet = USARTPacketUtil_001.TakePacket(mBuffer, ref mBufferCount, ReplySizeOk)) != null)
         {
-            int size = mBuffer[2] | (mBuffer[3] << 8);
-            bool sizeOk = ReplySizeOk(mBuffer[4], size);
-            if (sizeOk && mBufferCount < size)
-            {
-                return;
-            }
-
-            if (!sizeOk || !USARTPacketUtil_001.CrcOk(mBuffer, size))
+            if (packet.Length == 0)
             {
                 GridFlags.serialErrors++;
-                mBufferCount--;
-                Array.Copy(mBuffer, 1, mBuffer, 0, mBufferCount);
-                continue;
             }
-
-            byte[] packet = new byte[size];
-            Array.Copy(mBuffer, packet, size);
-            mBufferCount -= size;
-            Array.Copy(mBuffer, size, mBuffer, 0, mBufferCount);
-            HandlePacket(packet);
+            else
+            {
+                HandlePacket(packet);
+            }
         }
     }
     //------------------------------------------------------------------------------------------

@@ -174,24 +174,12 @@ public static class Program
             }
             count += n;
 
-            while (count >= USARTPacketUtil_001.HeaderSize)
+            for (byte[] packet; (packet = USARTPacketUtil_001.TakePacket(buffer, ref count, RequestSizeOk)) != null;)
             {
-                int size = buffer[2] | (buffer[3] << 8);
-                bool sizeOk = RequestSizeOk(buffer[4], size);
-                if (sizeOk && count < size)
-                    break;
-                if (!sizeOk || !USARTPacketUtil_001.CrcOk(buffer, size))
-                {
+                if (packet.Length == 0)
                     Console.WriteLine("bad packet: byte dropped");
-                    Array.Copy(buffer, 1, buffer, 0, --count);
-                    continue;
-                }
-
-                byte[] packet = new byte[size];
-                Array.Copy(buffer, packet, size);
-                count -= size;
-                Array.Copy(buffer, size, buffer, 0, count);
-                Answer(packet);
+                else
+                    Answer(packet);
             }
         }
     }
