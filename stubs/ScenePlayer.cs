@@ -104,7 +104,7 @@ public static class ScenePlayer
                     int button = int.Parse(words[1]);
                     bool pressed = words[2] == "down";
                     Input.buttonHeld[button] = pressed;
-                    (pressed ? Input.buttonDown : Input.buttonUp)[button] = true;
+                    Input.buttonDown[button] = pressed;
                     Event.current.type = pressed ? EventType.MouseDown : EventType.MouseUp;
                     break;
                 case "scroll": Input.scroll = Number(words[1]); break;
@@ -224,7 +224,6 @@ public static class ScenePlayer
         Input.held.RemoveWhere(k => k != keepHeld);
         Input.down.Clear();
         Array.Clear(Input.buttonDown);
-        Array.Clear(Input.buttonUp);
         Input.scroll = 0;
         Event.current.type = EventType.Repaint;
     }

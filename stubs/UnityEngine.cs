@@ -190,7 +190,6 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Vector3 forward = new Vector3(0, 0, 1);
-        public Vector3 up = new Vector3(0, 1, 0);
         public Vector3 right = new Vector3(1, 0, 0);
         private Transform mParent;
         internal readonly List<Transform> children = new List<Transform>();
@@ -217,7 +216,6 @@ namespace UnityEngine
             right = Vector3.Cross(new Vector3(0, 1, 0), forward).normalized;
             if (right.magnitude == 0)
                 right = new Vector3(1, 0, 0);
-            up = Vector3.Cross(forward, right);
         }
     }
 
@@ -348,17 +346,17 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public float magnitude
+        internal float magnitude
         {
             get { return (float)Math.Sqrt(x * x + y * y + z * z); }
         }
 
-        public Vector3 normalized
+        internal Vector3 normalized
         {
             get { float m = magnitude; return m > 0 ? this / m : this; }
         }
 
-        public static Vector3 Cross(Vector3 a, Vector3 b)
+        internal static Vector3 Cross(Vector3 a, Vector3 b)
         {
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
@@ -423,7 +421,6 @@ namespace UnityEngine
         public static Color white { get { return new Color(1, 1, 1); } }
         public static Color green { get { return new Color(0, 1, 0); } }
         public static Color blue { get { return new Color(0, 0, 1); } }
-        public static Color red { get { return new Color(1, 0, 0); } }
 
         public override string ToString()
         {
@@ -462,7 +459,6 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         internal static readonly bool[] buttonHeld = new bool[3];
         internal static readonly bool[] buttonDown = new bool[3];
-        internal static readonly bool[] buttonUp = new bool[3];
         internal static float scroll;
 
         public static Vector3 mousePosition { get; internal set; }
@@ -472,7 +468,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) { return up.Contains(key); }
         public static bool GetMouseButton(int button) { return buttonHeld[button]; }
         public static bool GetMouseButtonDown(int button) { return buttonDown[button]; }
-        public static bool GetMouseButtonUp(int button) { return buttonUp[button]; }
 
         public static float GetAxis(string axisName)
         {
