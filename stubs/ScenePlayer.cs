@@ -88,9 +88,9 @@ public static class ScenePlayer
                     break;
                 case "click":
                     string[] click = command.Trim().Substring(5).Trim().Split(' ');
-                    int number;
+                    int number = 1;
                     bool numbered = click.Length > 1 && int.TryParse(click[click.Length - 1], out number);
-                    Scene.pendingClickNumber = numbered ? int.Parse(click[click.Length - 1]) : 1;
+                    Scene.pendingClickNumber = numbered ? number : 1;
                     Scene.pendingClickText = string.Join(" ", numbered ? click.Take(click.Length - 1) : click);
                     break;
                 case "type":
