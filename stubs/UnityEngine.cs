@@ -259,7 +259,8 @@ namespace UnityEngine
 
         public void Play()
         {
-            isPlaying = true;
+            if (clip != null)
+                isPlaying = true;
         }
 
         public void Stop()
@@ -304,9 +305,13 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // Gives a blank clip named after the resource.
+        // Gives a blank clip named after the resource when a file of that name, with any extension,
+        // is in Assets/Resources of the app folder; else null, as Unity does.
         public static Object Load(string path)
         {
+            string folder = Path.Combine(Application.dataPath, "Resources");
+            if (!Directory.Exists(folder) || Directory.GetFiles(folder, path + ".*").Length == 0)
+                return null;
             return new AudioClip { name = path };
         }
     }

@@ -19,7 +19,8 @@ public abstract class SceneTest : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(Folder, "log"));
         Directory.CreateDirectory(Path.Combine(Folder, "Assets", "Resources"));
-        File.Copy(SamplePath, Path.Combine(Folder, "Assets", "Resources", "Sample.augee"), true);
+        foreach (string name in new[] { "Sample.augee", "sfx_beep.wav", "rollin.wav" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(Folder, "Assets", "Resources", name), true);
         Directory.SetCurrentDirectory(Folder);
         File.Delete("PlayerPrefs.txt");
         File.Delete("dynotuner.txt");
