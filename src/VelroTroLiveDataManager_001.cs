@@ -643,7 +643,7 @@ public static class VelroTroLiveDataManager_001 {
 						samples = stream.streamItems.Count;
 					}
 					
-					if( samples < 0 ) {
+					if( samples < 1 ) {
 						samples = 1;
 					}
 					

@@ -71,6 +71,12 @@ public class LiveDataTests : SceneTest
         Assert.Equal(73.7562f, Latest(LiveDataTypes.FlywheelTorque), 3);
         Assert.Equal(3000f * 147.5124f / 5252f, Latest(LiveDataTypes.DynoRollerPower), 3);
         Assert.Contains("audio playing \"rollin\"", ScenePlayer.Dump());
+
+        // Averaging over 0 samples takes the latest value, and the rest of the packet still lands.
+        GridFlags.config.averagingSamples = 0;
+        VelroTroLiveDataManager_001.ProcessDynoDataPacket("{\"ETS\":100,\"Time\":2}");
+        Assert.Equal(74f, Latest(LiveDataTypes.DynoRollerTorqueAveraged));
+        Assert.Equal(2f, Latest(LiveDataTypes.DynoTime));
     }
 
     [Fact]
