@@ -467,14 +467,14 @@ public static class VelroTroLiveDataManager_001 {
 		long cse = System.DateTime.Now.Ticks - logStartTicks;	
 		TimeSpan ts = new TimeSpan( cse );
 		
-		string log = string.Empty + ts.TotalSeconds + ",";
+		string log = string.Empty + ts.TotalSeconds.ToString( System.Globalization.CultureInfo.InvariantCulture ) + ",";
 		
 		// Loop through the streams and append their latest values
 		foreach( VelroTroLiveDataStream_001 stream in dataStreams ) {
 						
 			// Data stats
 			try {
-				log = log + GetLatestDataItemFromStream(stream).liveDataValue.ToString() + ",";
+				log = log + GetLatestDataItemFromStream(stream).liveDataValue.ToString( System.Globalization.CultureInfo.InvariantCulture ) + ",";
 				if( GetLatestDataItemFromStream(stream).liveDataValue > stream.dataMax ) {
 					stream.dataMax = GetLatestDataItemFromStream(stream).liveDataValue;
 				}

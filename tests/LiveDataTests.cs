@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -83,14 +84,24 @@ public class LiveDataTests : SceneTest
     public void EditorModeLogsTheSimulatedEngineWithOneHeaderThenRows()
     {
         Fresh();
-        ScenePlayer.Load(true);
-        ScenePlayer.Run("wait 60");
-        ScenePlayer.Run("quit");
-        VelroTroLiveDataManager_001.SaveLogData();
-        ScenePlayer.Load(true);
-        ScenePlayer.Run("wait 60");
-        ScenePlayer.Run("quit");
-        VelroTroLiveDataManager_001.SaveLogData();
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        // A locale with decimal commas must not add columns to the rows.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            ScenePlayer.Load(true);
+            ScenePlayer.Run("wait 60");
+            ScenePlayer.Run("quit");
+            VelroTroLiveDataManager_001.SaveLogData();
+            ScenePlayer.Load(true);
+            ScenePlayer.Run("wait 60");
+            ScenePlayer.Run("quit");
+            VelroTroLiveDataManager_001.SaveLogData();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         string[] lines = File.ReadAllLines(Directory.GetFiles(Path.Combine(Folder, "log"), "*.csv").Single());
         Assert.Single(lines, l => l.StartsWith("Time (s), "));
@@ -98,6 +109,7 @@ public class LiveDataTests : SceneTest
         string[] header = lines[0].Split(", ");
         foreach (VelroTroLiveDataStream_001 stream in VelroTroLiveDataManager_001.dataStreams.Where(s => s.id < LiveDataTypes.DynoRollerSpeed))
             Assert.Contains(stream.streamName + "(" + stream.streamUnitString + ")", header);
+        Assert.Equal(VelroTroLiveDataManager_001.dataStreams.Count + 2, lines.Last().Split(',').Length);
         int speedColumn = Array.IndexOf(header, "Engine Speed(RPM)");
         string[] speeds = lines.Skip(1).Select(l => l.Split(',')[speedColumn]).ToArray();
         Assert.True(speeds.Length > 40);
