@@ -542,9 +542,6 @@ public static class VelroTroLiveDataManager_001 {
 				GridFlags.message = true;
 				GridFlags.messageText = "WARNING: CSV logging failure.";
 			}
-			// The clock restarts when the file is created, so times in the file count from its
-			// creation.
-			logStartTicks = System.DateTime.Now.Ticks;	
 		}
 		
 		// There is already a file, so no header required
