@@ -338,6 +338,11 @@ public static class VelroTroLiveDataManager_001 {
 			// Loop through raw numbers array and add them to their streams
 			foreach( VelroTroLiveDataStream_001 stream in dataStreams ) {
 		
+				// Trimmed here too, as the ECU packets do, for a dyno run with no ECU connected.
+				if( stream.streamItems.Count > maxStreamItems ) {
+					stream.streamItems.RemoveAt(0);
+				}
+
 				// What does this stream need that's in the raw data stream?
 				switch( stream.id ) {
 					case LiveDataTypes.DynoControlInput:
