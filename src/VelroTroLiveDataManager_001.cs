@@ -456,7 +456,7 @@ public static class VelroTroLiveDataManager_001 {
 			}
 
 		} catch( Exception e ) {
-			Debug.Log("Dyno packet processing exception");
+			Debug.Log("Dyno packet processing exception: " + e.Message);
 		}
 		
 	}	
