@@ -298,8 +298,9 @@ public static class UIManager
 	    // These defaults match Initialise, so an unsaved grid opens with the standard 3D view.
 	    camRotX = PlayerPrefs.GetFloat("3dxr"+gridID, (float)(-50 * 0.0174532925f));
 	    camRotY = PlayerPrefs.GetFloat("3dyr"+gridID,0);
-        // Saved distance is restored without re-clamping, and zoomFactor is not recalculated here.
+        // Saved distance is restored without re-clamping.
         camDist = PlayerPrefs.GetFloat("3dzoom"+gridID,200);
+		GridFlags.zoomFactor = 1- (((float)camDist) / ((float)camDistMax));
 		
 		Camera.main.isOrthoGraphic = false;
 		
