@@ -200,9 +200,9 @@ public class Main : MonoBehaviour
 			
 			if (lastReceivedData != null)
 			{	// Mark data as being out of date
-				// lastReceivedUDPPacket is a plain string field. Update reads it whenever
-				// newUDPData is true and then clears the flag, so packets that arrive between
-				// frames are overwritten and only the latest is used.
+				// lastReceivedUDPPacket is a plain string field. Update clears newUDPData and then
+				// reads it, so packets that arrive between frames are overwritten and only the
+				// latest is used.
 				newUDPData = false;
 		
 				lastReceivedUDPPacket = Encoding.UTF8.GetString(lastReceivedData);
@@ -454,9 +454,8 @@ public class Main : MonoBehaviour
 
 		if (newUDPData == true && GridFlags.dynoInterfaceEnabled)
 		{
-
-			VelroTroLiveDataManager_001.ProcessDynoDataPacket(lastReceivedUDPPacket);
 			newUDPData = false;
+			VelroTroLiveDataManager_001.ProcessDynoDataPacket(lastReceivedUDPPacket);
 
 		}
 	
