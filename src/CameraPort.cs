@@ -110,4 +110,9 @@ public class CameraPort : DragMenu
 		}
 		Drag();
 	}
+
+	private void OnDestroy()
+	{
+		DestroyImmediate(mCameraTexture);
+	}
 }
