@@ -222,7 +222,7 @@ public class Main : MonoBehaviour
 			//keep quiet about thread exceptions that are due to app quit - they dont hurt
 			UDPRunning=5; // Force Interrupt
 		}
-		catch (Exception e)
+		catch (Exception)
 		{
 			UDPRunning=4; // Exception Exit			
 		}
@@ -249,7 +249,7 @@ public class Main : MonoBehaviour
             receiveThread.IsBackground = true;
             receiveThread.Start();
 		}
-		catch (Exception e)
+		catch (Exception)
 		{
 			Debug.Log("UDP Failed");
 		}
@@ -316,7 +316,7 @@ public class Main : MonoBehaviour
 
                 Debug.Log("Config file loaded");
         }
-        catch (Exception e)
+        catch (Exception)
         {
             Debug.Log("Failed to read config file");
         }
@@ -337,7 +337,7 @@ public class Main : MonoBehaviour
 
                 Debug.Log("New config file loaded");
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Debug.Log("Failed to write new config file");
             }

@@ -123,7 +123,7 @@ public static class VelroTroLiveDataManager_001 {
 		
 		try {
 			injectorCount = VelrotroConfigDataHandler.activeConfigData.ECUOptions[28];
-		} catch( System.Exception e ) {
+		} catch( System.Exception ) {
 		}		
 		
 		// Total pulse across all injectors: fuel time plus one dead time per injector. Example: 10
@@ -312,7 +312,7 @@ public static class VelroTroLiveDataManager_001 {
 				if( GetLatestDataItemFromStream(stream).liveDataValue < stream.dataMin ) {
 					stream.dataMin = GetLatestDataItemFromStream(stream).liveDataValue;
 				}
-			} catch( Exception e ) {
+			} catch( Exception ) {
 			}
 		}
 		
@@ -394,7 +394,7 @@ public static class VelroTroLiveDataManager_001 {
 						try {
 							rawES = GetDataItemFromLiveDataType(LiveDataTypes.EngineSpeed).liveDataValue;
 							rollSpeed = GetDataItemFromLiveDataType(LiveDataTypes.DynoRollerSpeed).liveDataValue;
-						} catch( Exception e ) {
+						} catch( Exception ) {
 						}
 						// The ratio stays 0 until both engine and roller speed are non-zero. This
 						// also keeps the division away from zero.
@@ -445,7 +445,7 @@ public static class VelroTroLiveDataManager_001 {
 					if( GetLatestDataItemFromStream(stream).liveDataValue < stream.dataMin ) {
 						stream.dataMin = GetLatestDataItemFromStream(stream).liveDataValue;
 					}
-				} catch( Exception e ) {
+				} catch( Exception ) {
 				}				
 			}
 			
@@ -625,7 +625,7 @@ public static class VelroTroLiveDataManager_001 {
 					return GetLatestDataItemFromStream( stream ).liveDataValue;
 				}
 			}
-		} catch( Exception e ) {
+		} catch( Exception ) {
 		}		
 		return 0;
 	}	
@@ -659,7 +659,7 @@ public static class VelroTroLiveDataManager_001 {
 					return (float)(avg / (float)samples);
 				}
 			}
-		} catch( Exception e ) {
+		} catch( Exception ) {
 		}		
 		return 0;
 	}

@@ -21,7 +21,7 @@ public static class VelrotroConfigDataHandler
         {
             return GetDataGrids(File.ReadAllBytes(path));
         }
-        catch (Exception e)
+        catch (Exception)
         {
             Debug.Log("Failed to read config data: " + path);
             return null;
