@@ -31,7 +31,7 @@ public class Main : MonoBehaviour
     private bool runLogThread = true;
 	
  
-    private Thread t;
+    private Thread logThread;
 
     bool message = false;
 
@@ -73,9 +73,6 @@ public class Main : MonoBehaviour
         catch (Exception)
         {
         }
-        finally
-        {
-        }
     }
 
 
@@ -91,9 +88,9 @@ public class Main : MonoBehaviour
         {
             receiveThread.Interrupt();
         }
-        if (t != null)
+        if (logThread != null)
         {
-            t.Interrupt();            
+            logThread.Interrupt();            
         }
 
         if (client != null)
@@ -108,9 +105,9 @@ public class Main : MonoBehaviour
         {
             receiveThread.Join();
         }
-        if (t != null)
+        if (logThread != null)
         {
-            t.Join();
+            logThread.Join();
         }
 	}
 	
@@ -226,16 +223,13 @@ public class Main : MonoBehaviour
 		{
 			UDPRunning=4; // Exception Exit			
 		}
-		finally
-		{
-		}
     }
 	
 	void Start()
 	{
-        t = new Thread(SaveLogData);
-        t.IsBackground = true;
-        t.Start();		
+        logThread = new Thread(SaveLogData);
+        logThread.IsBackground = true;
+        logThread.Start();		
 
 
         // Serial data is polled every 0.01 s. That is faster than the 30 fps frame rate, so it
@@ -391,7 +385,7 @@ public class Main : MonoBehaviour
 
         if (VelrotroConfigDataHandler.serialHandler != null && VelrotroConfigDataHandler.serialHandler.SerialPortError)
         {
-            if ((DateTime.Now.Ticks - VelrotroConfigDataHandler.serialHandler.serialCloseTime) > (10L * 1000L * 1000L) && VelrotroConfigDataHandler.serialHandler.serialCloseTime != 0L)
+            if ((DateTime.Now.Ticks - VelrotroConfigDataHandler.serialHandler.serialCloseTime) > TimeSpan.TicksPerSecond && VelrotroConfigDataHandler.serialHandler.serialCloseTime != 0L)
             {
                 VelrotroConfigDataHandler.serialHandler = new VelroTroECUInterface_001(VelrotroConfigDataHandler.serialHandler.serialPortNamePublic, 19200);
             }
