@@ -27,7 +27,7 @@ public static class UIManager
 	public static void Initialise()
 	{
 		// -50 degrees in radians, about -0.873, so the camera starts tilted well above the grid.
-		camRotX = (float)(-50 * 0.0174532925f);
+		camRotX = -50 * Mathf.Deg2Rad;
 		camRotY = 0;
 		camPosX = 0.0f;
 		camPosZ = -6;
@@ -39,7 +39,7 @@ public static class UIManager
 		
 		// Maps distance to 0..1, where the farthest distance gives 0. For example, camDist 200
 		// with camDistMax 200 gives 0, and camDist 10 gives 0.95.
-		GridFlags.zoomFactor = 1- (((float)camDist) / ((float)camDistMax));
+		GridFlags.zoomFactor = 1- (camDist / camDistMax);
 		
 		RecalculateCamera();
 	}
@@ -124,12 +124,11 @@ public static class UIManager
 			
 			if(mouseScroll != 0)
 			{
-				// Distance is kept within 10..200. The 200 matches camDistMax, so zoomFactor stays
-				// within 0..0.95.
+				// Distance is kept within 10..camDistMax, so zoomFactor stays within 0..0.95.
 				camDist -= mouseScroll;
-				if(camDist > 200)
+				if(camDist > camDistMax)
 				{
-					camDist = 200;
+					camDist = camDistMax;
 				}
 				else if(camDist < 10)
 				{
@@ -138,7 +137,7 @@ public static class UIManager
 				
 				RecalculateCamera();
 					
-				GridFlags.zoomFactor = 1.0F -  (((float)camDist) / ((float)camDistMax));
+				GridFlags.zoomFactor = 1.0F -  (camDist / camDistMax);
 				
 			}			
 			
@@ -225,7 +224,7 @@ public static class UIManager
 	/// </summary>
 	public static void ResetCamera()
 	{
-		camRotX = (float)(-50 * 0.0174532925f);
+		camRotX = -50 * Mathf.Deg2Rad;
 		camRotY = 0;
 		camPosX = 0.0f;
 		camPosZ = -60;
@@ -234,7 +233,7 @@ public static class UIManager
 		oldMouseX = Input.mousePosition.x;
 		oldMouseY = Input.mousePosition.y;
 		
-		GridFlags.zoomFactor = 1- (((float)camDist) / ((float)camDistMax));
+		GridFlags.zoomFactor = 1- (camDist / camDistMax);
 		
 		RecalculateCamera();
 	}
@@ -247,13 +246,10 @@ public static class UIManager
 	/// </summary>
 	public static void RecalculateCamera()
 	{
-		float x = 0.0f;
-		float y = 0.0f;
-		float z = 0.0f;
-		y = -(camDist * Mathf.Sin(camRotX));
-		z = -(camDist * Mathf.Cos(camRotX));
+		float y = -(camDist * Mathf.Sin(camRotX));
+		float z = -(camDist * Mathf.Cos(camRotX));
 		
-		x = z * Mathf.Sin(camRotY);
+		float x = z * Mathf.Sin(camRotY);
 		z *= Mathf.Cos(camRotY);
 		
 		Vector3 cameraLookAt = new Vector3(camPosX,-3.0f, camPosZ);
@@ -265,16 +261,11 @@ public static class UIManager
 	
 	public static void LoadPlaybackCamera()
 	{
-		float x = 0;
-		float y = 0;
-		float zoom = 30;
-
-
 		Camera.main.isOrthoGraphic = true;
-		Camera.main.orthographicSize = zoom;
+		Camera.main.orthographicSize = 30;
 		
-		Camera.main.transform.position = new Vector3(x, y, -10);
-		Camera.main.transform.LookAt (new Vector3(x, y, 0));
+		Camera.main.transform.position = new Vector3(0, 0, -10);
+		Camera.main.transform.LookAt (new Vector3(0, 0, 0));
 	}
 	public static void Load2DCamera(int gridID)
 	{
@@ -296,11 +287,11 @@ public static class UIManager
 		camPosX = PlayerPrefs.GetFloat("3dx"+gridID,0);
 	    camPosZ = PlayerPrefs.GetFloat("3dz"+gridID,-6);
 	    // These defaults match Initialise, so an unsaved grid opens with the standard 3D view.
-	    camRotX = PlayerPrefs.GetFloat("3dxr"+gridID, (float)(-50 * 0.0174532925f));
+	    camRotX = PlayerPrefs.GetFloat("3dxr"+gridID, -50 * Mathf.Deg2Rad);
 	    camRotY = PlayerPrefs.GetFloat("3dyr"+gridID,0);
         // Saved distance is restored without re-clamping.
         camDist = PlayerPrefs.GetFloat("3dzoom"+gridID,200);
-		GridFlags.zoomFactor = 1- (((float)camDist) / ((float)camDistMax));
+		GridFlags.zoomFactor = 1- (camDist / camDistMax);
 		
 		Camera.main.isOrthoGraphic = false;
 		

@@ -435,6 +435,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float Deg2Rad = (float)Math.PI / 180f;
+
         public static float Sin(float f)
         {
             return (float)Math.Sin(f);
