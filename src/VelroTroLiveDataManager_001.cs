@@ -268,7 +268,7 @@ public static class VelroTroLiveDataManager_001 {
 				break;
 			case LiveDataTypes.PWMValveDuty:
 				// A raw value of 180 is shown as 100%, so 90 shows as 50%.
-				float dutyShownAsPercentage = (float)liveDataPacket.pwmValveDuty / 180.0f * 100.0f;		// Someone had great fun with duty cycles			
+				float dutyShownAsPercentage = liveDataPacket.pwmValveDuty / 180.0f * 100.0f;		// Someone had great fun with duty cycles			
 				stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( dutyShownAsPercentage , liveDataPacket.pwmValveDuty , t ) );
 				break;
 			case LiveDataTypes.TransientFuelEnrichment:
@@ -299,7 +299,7 @@ public static class VelroTroLiveDataManager_001 {
 				stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( injectorPulseLengthPerCylinder , (int)injectorPulseLengthPerCylinder , t ) );
 				break;
 			case LiveDataTypes.SerialErrors:
-				stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( (float)GridFlags.serialErrors , GridFlags.serialErrors , t ) );
+				stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( GridFlags.serialErrors , GridFlags.serialErrors , t ) );
 				break;
 			}		
 
@@ -352,7 +352,7 @@ public static class VelroTroLiveDataManager_001 {
 						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( packet["EAR"].AsFloat , packet["EAR"].AsInt , t ) );
 						break;
         case LiveDataTypes.FlywheelTorque:
-            float eng_torque = 0;
+            float engineTorque = 0;
             try {
                 // Either lookup returns null while its stream is empty. The catch then leaves the
                 // torque at 0.
@@ -361,19 +361,18 @@ public static class VelroTroLiveDataManager_001 {
                 // A zero ratio means no valid speeds were available, so the torque stays at 0
                 // rather than dividing by zero.
                 if (engineSpeedRatio > 0) {
-                    eng_torque = rawTorque / engineSpeedRatio;
+                    engineTorque = rawTorque / engineSpeedRatio;
                 }
             } catch {
                 // no data =(
             }
-            int output = (int)eng_torque;
-						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( eng_torque , output , t ) );
+						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( engineTorque , (int)engineTorque , t ) );
             break;
 					case LiveDataTypes.DynoRollerAccelTorque:
 						// 0.737562 converts newton-metres to foot-pounds, so 100 N·m becomes about
 						// 73.76 ft lb.
-						float ac_torque = packet["ETA"].AsFloat * 0.737562f;
-						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( ac_torque , (int)ac_torque , t ) );
+						float accelTorque = packet["ETA"].AsFloat * 0.737562f;
+						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( accelTorque , (int)accelTorque , t ) );
 						break;
 					case LiveDataTypes.DynoRollerSpeed:
 						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( packet["ES"].AsFloat , packet["ES"].AsInt , t ) );
@@ -388,46 +387,46 @@ public static class VelroTroLiveDataManager_001 {
 						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( packet["EC"].AsFloat , packet["EC"].AsInt , t ) );
 						break;
 					case LiveDataTypes.DynoRollerEngineSpeedRatio:
-						float engSpeed = 0;
-						float rawES = 0;				
+						float speedRatio = 0;
+						float engineSpeed = 0;				
 						float rollSpeed = 0;
 						try {
-							rawES = GetDataItemFromLiveDataType(LiveDataTypes.EngineSpeed).liveDataValue;
+							engineSpeed = GetDataItemFromLiveDataType(LiveDataTypes.EngineSpeed).liveDataValue;
 							rollSpeed = GetDataItemFromLiveDataType(LiveDataTypes.DynoRollerSpeed).liveDataValue;
 						} catch( Exception ) {
 						}
 						// The ratio stays 0 until both engine and roller speed are non-zero. This
 						// also keeps the division away from zero.
-						if( rawES != 0 && rollSpeed !=0 ) {
-							engSpeed = rawES / rollSpeed;
+						if( engineSpeed != 0 && rollSpeed !=0 ) {
+							speedRatio = engineSpeed / rollSpeed;
 						}
-						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( engSpeed , (int)engSpeed , t ) );
+						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( speedRatio , (int)speedRatio , t ) );
 						break;
 					case LiveDataTypes.DynoRollerTorque:
-						float ra_torque = packet["ETS"].AsFloat * 0.737562f;
-						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( ra_torque , (int)ra_torque , t ) );
+						float staticTorque = packet["ETS"].AsFloat * 0.737562f;
+						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( staticTorque , (int)staticTorque , t ) );
 						break;
 					case LiveDataTypes.DynoRollerTorqueAveraged:
-						float patp = GetAveragedLatestDataItemFromLiveDataType( LiveDataTypes.DynoRollerTorque , GridFlags.config.averagingSamples );						
+						float averagedTorque = GetAveragedLatestDataItemFromLiveDataType( LiveDataTypes.DynoRollerTorque , GridFlags.config.averagingSamples );						
 						// decimal Math.Round defaults to round-half-to-even, so 2.5 becomes 2 and
 						// 3.5 becomes 4.
-						decimal avtr = System.Math.Round( (decimal)patp , 0 );
-						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( (float)avtr , (int)avtr , t ) );
+						decimal roundedTorque = System.Math.Round( (decimal)averagedTorque , 0 );
+						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( (float)roundedTorque , (int)roundedTorque , t ) );
 						break;
 					case LiveDataTypes.DynoRollerPower:
-						float rpm4 = GetDataItemFromLiveDataType( LiveDataTypes.DynoRollerSpeed ).liveDataValue;
-						float torque4 = GetDataItemFromLiveDataType( LiveDataTypes.DynoRollerTorque ).liveDataValue;
+						float rollerSpeed = GetDataItemFromLiveDataType( LiveDataTypes.DynoRollerSpeed ).liveDataValue;
+						float rollerTorque = GetDataItemFromLiveDataType( LiveDataTypes.DynoRollerTorque ).liveDataValue;
 						// Horsepower is RPM × ft lb / 5252. Example: 3000 RPM at 100 ft lb gives
 						// about 57.1 hp.
-						float hp = rpm4 * torque4 / 5252f;
+						float hp = rollerSpeed * rollerTorque / 5252f;
 						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( hp , (int)hp , t ) );
 						break;
 					case LiveDataTypes.DynoRollerPowerAveraged:
 						// Power is added earlier in the list, so this average already includes
 						// this packet's power value.
-						float pap = GetAveragedLatestDataItemFromLiveDataType( LiveDataTypes.DynoRollerPower , GridFlags.config.averagingSamples );						
-						decimal avp = System.Math.Round( (decimal)pap , 0 );
-						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( (float)avp , (int)avp , t ) );
+						float averagedPower = GetAveragedLatestDataItemFromLiveDataType( LiveDataTypes.DynoRollerPower , GridFlags.config.averagingSamples );						
+						decimal roundedPower = System.Math.Round( (decimal)averagedPower , 0 );
+						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( (float)roundedPower , (int)roundedPower , t ) );
 						break;
 					case LiveDataTypes.DynoControlOutput:
 						stream.streamItems.Add( new VelroTroLiveDataStreamItem_001 ( packet["CO"].AsFloat , packet["CO"].AsInt , t ) );
@@ -469,10 +468,10 @@ public static class VelroTroLiveDataManager_001 {
 		}
 	
 		// The time column is elapsed wall-clock seconds since logStartTicks, not Unity time.
-		long cse = System.DateTime.Now.Ticks - logStartTicks;	
-		TimeSpan ts = new TimeSpan( cse );
+		long elapsedTicks = System.DateTime.Now.Ticks - logStartTicks;	
+		TimeSpan ts = new TimeSpan( elapsedTicks );
 		
-		string log = string.Empty + ts.TotalSeconds.ToString( System.Globalization.CultureInfo.InvariantCulture ) + ",";
+		string log = ts.TotalSeconds.ToString( System.Globalization.CultureInfo.InvariantCulture ) + ",";
 		
 		// Loop through the streams and append their latest values
 		foreach( VelroTroLiveDataStream_001 stream in dataStreams ) {
@@ -656,7 +655,7 @@ public static class VelroTroLiveDataManager_001 {
 					for( int i = first; i < stream.streamItems.Count; i++ ) {					
 						avg += stream.streamItems[i].liveDataValue;
 					}
-					return (float)(avg / (float)samples);
+					return (float)(avg / samples);
 				}
 			}
 		} catch( Exception ) {
