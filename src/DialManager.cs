@@ -57,9 +57,9 @@ public static class DialManager
             // Moves the red channel back and forth between about 0.4 and 1.0 so the background
             // pulses. At 30 fps one sweep takes about 0.6 / (1/30) = 18 frames.
             if (colorDirection)
-                col.r += (float)Time.deltaTime;
+                col.r += Time.deltaTime;
             else
-                col.r -= (float)Time.deltaTime;
+                col.r -= Time.deltaTime;
 
             if (col.r > 1.0)
                 colorDirection = false;
@@ -123,7 +123,7 @@ public static class DialManager
             alarmMin = PlayerPrefs.GetFloat("min" + i);
             alarmMax = PlayerPrefs.GetFloat("max" + i);
             // Any stored value other than 1 is read as the alarm being off.
-            enabled = PlayerPrefs.GetInt("on" + i) == 1 ? true : false;
+            enabled = PlayerPrefs.GetInt("on" + i) == 1;
 
             Dial cur = CreateDial(x, y, false, streamID);
 
