@@ -4,7 +4,7 @@ using  SimpleJSON;
 
 public class CameraPort : DragMenu
 {
-	const int textWidth = 256;
+	const int textureWidth = 256;
 	Camera secondCamera;
 	bool render;
 	Texture2D mCameraTexture;
@@ -38,12 +38,12 @@ public class CameraPort : DragMenu
 			// is not leaked each frame.
 			DestroyImmediate(mCameraTexture);
 			
-		   	mCameraTexture = new Texture2D(textWidth, textWidth);
+		   	mCameraTexture = new Texture2D(textureWidth, textureWidth);
 			
 			// Renders offscreen at 256x256, copies the pixels into a readable texture, then
 			// restores the camera target and the active render texture so normal rendering is
 			// unaffected.
-			RenderTexture rt = new RenderTexture(textWidth, textWidth, 0);
+			RenderTexture rt = new RenderTexture(textureWidth, textureWidth, 0);
 			secondCamera.targetTexture = rt;
 			secondCamera.Render();
 			RenderTexture.active = rt;
@@ -77,7 +77,7 @@ public class CameraPort : DragMenu
 		if(expand && render)
 		{
 			GUILayout.BeginArea(mBackgroundRect, "Orthographic View", GUI.skin.window);
-			GUILayout.Space(256);
+			GUILayout.Space(textureWidth);
 		}
 		else
 		{
@@ -85,14 +85,14 @@ public class CameraPort : DragMenu
 		}
 		
 		GUILayout.BeginHorizontal();
-			if(GUILayout.Button("X", new GUILayoutOption[] { GUILayout.Width(30)}))
+			if(GUILayout.Button("X", GUILayout.Width(30)))
 			{
 				UnityEngine.Object.Destroy(this);
 			}
 			
 			// While nothing is rendered, this button can only expand the window. It toggles only
 			// when an image exists.
-			if(GUILayout.Button("-", new GUILayoutOption[] { GUILayout.Width(30)}))
+			if(GUILayout.Button("-", GUILayout.Width(30)))
 			{
 				if(!render)
 					expand = true;
@@ -106,7 +106,7 @@ public class CameraPort : DragMenu
 		if(expand && render)
 		{
 			// Drawn after EndArea in screen coordinates, offset past the window border and title.
-			GUI.DrawTexture(new Rect(mX + 4, mY + 18, 256, 256), (Texture)mCameraTexture);
+			GUI.DrawTexture(new Rect(mX + 4, mY + 18, textureWidth, textureWidth), mCameraTexture);
 		}
 		Drag();
 	}
