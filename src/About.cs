@@ -47,25 +47,25 @@ public class About : DragMenu
 		
 		GUILayout.BeginArea(mBackgroundRect, "About",GUI.skin.window);
 		    GUILayout.BeginVertical();
-			GUILayout.Label("Example Motors 3D Tuning Software", new GUILayoutOption[] { });
-            GUILayout.Label("Created by Jane Doe & John Roe 2012", new GUILayoutOption[] { });
-			GUILayout.Label("3D Tuner Version: "+GridFlags.TunerVersion, new GUILayoutOption[] { });
-            GUILayout.Label("ECU Code Version: " + GridFlags.ECUCodeVersion, new GUILayoutOption[] { });
+			GUILayout.Label("Example Motors 3D Tuning Software");
+            GUILayout.Label("Created by Jane Doe & John Roe 2012");
+			GUILayout.Label("3D Tuner Version: "+GridFlags.TunerVersion);
+            GUILayout.Label("ECU Code Version: " + GridFlags.ECUCodeVersion);
 			if(GridFlags.dynoInterfaceEnabled)
-				GUILayout.Label("UDP Packets: " + GridFlags.UDPPackets, new GUILayoutOption[] { });
+				GUILayout.Label("UDP Packets: " + GridFlags.UDPPackets);
 			// If the serial handler is not available, zeros are shown instead of letting the
 			// exception stop the GUI pass.
 			try
 			{
-				GUILayout.Label("COM Port: "+ VelrotroConfigDataHandler.serialHandler.serialPortNamePublic, new GUILayoutOption[] { });
-        	    GUILayout.Label("Serial Packets: " + VelrotroConfigDataHandler.serialHandler.GetPacketCount, new GUILayoutOption[] { });
+				GUILayout.Label("COM Port: "+ VelrotroConfigDataHandler.serialHandler.serialPortNamePublic);
+        	    GUILayout.Label("Serial Packets: " + VelrotroConfigDataHandler.serialHandler.GetPacketCount);
 			}
 			catch
 			{
-				GUILayout.Label("COM Port: 0", new GUILayoutOption[] { });
-        	    GUILayout.Label("Serial Packets: 0", new GUILayoutOption[] { });
+				GUILayout.Label("COM Port: 0");
+        	    GUILayout.Label("Serial Packets: 0");
 			}
-			if(GUILayout.Button("X", new GUILayoutOption[] { GUILayout.Width(30)}))
+			if(GUILayout.Button("X", GUILayout.Width(30)))
 			{
 				// Removes only this component. The GameObject stays.
 				UnityEngine.Object.Destroy(this);

@@ -95,7 +95,7 @@ public class FaultSummary:DragMenu
 		GUILayout.BeginArea(dataNameRect);
 		    GUILayout.BeginVertical();
 				// Blank label used as a spacer so the rows start below the title bar.
-				GUILayout.Label(string.Empty, new GUILayoutOption[] { });
+				GUILayout.Label(string.Empty);
 				
 				Color faultCol = new Color(0.96f,0.72f,0f); 
 			    // If the read throws, the value stays 0, so every fault is shown green.
@@ -118,14 +118,14 @@ public class FaultSummary:DragMenu
 						GUI.contentColor = faultCol;
 					}
 
-					GUILayout.Label(faultTypeDescriptions[i], new GUILayoutOption[] { });  
+					GUILayout.Label(faultTypeDescriptions[i]);  
 				}
 			    // Reset so the Close button and any later GUI are not tinted.
 			    GUI.contentColor = Color.white;
 
-				GUILayout.Label(string.Empty, new GUILayoutOption[] { });
+				GUILayout.Label(string.Empty);
 
-				if(GUILayout.Button("Close", new GUILayoutOption[] { GUILayout.Width(100)}))
+				if(GUILayout.Button("Close", GUILayout.Width(100)))
 	            {
 					UnityEngine.Object.Destroy(this);
 	            }
@@ -135,7 +135,7 @@ public class FaultSummary:DragMenu
 	
 		GUILayout.BeginArea(dataRect);
 		    GUILayout.BeginVertical();
-				GUILayout.Label(string.Empty, new GUILayoutOption[] { });
+				GUILayout.Label(string.Empty);
 					
 				// The second column reuses rawvalue from the first. 1 << 31 sets the sign bit, but
 				// the nonzero test still works.
@@ -147,7 +147,7 @@ public class FaultSummary:DragMenu
 						GUI.contentColor = faultCol;
 					}
 				
-					GUILayout.Label(faultTypeDescriptions[i], new GUILayoutOption[] { });  
+					GUILayout.Label(faultTypeDescriptions[i]);  
 				}
 				
         	GUILayout.EndVertical();
